@@ -289,6 +289,7 @@ namespace FaceAgent
             this.trayMenu.Items.AddRange(new ToolStripItem[] { this.mnuShow, this.mnuStartStop, this.mnuSep1, this.mnuExit });
             this.notifyIcon.ContextMenuStrip = this.trayMenu;
             this.notifyIcon.Text = "DigitalFace Agent";
+            this.notifyIcon.Icon = this.Icon;
             this.notifyIcon.Visible = true;
 
             // Panel de activacion
