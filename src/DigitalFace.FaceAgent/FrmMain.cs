@@ -329,6 +329,7 @@ namespace FaceAgent
             this.pnlHeader = new Panel();
             this.pnlHeader.Dock = DockStyle.Top;
             this.pnlHeader.Height = 95;
+            this.pnlHeader.Width = 560;
             this.pnlHeader.Padding = new Padding(10, 10, 10, 5);
 
             this.lblEmpresa = new Label();
