@@ -473,10 +473,9 @@ namespace FaceAgent.Services
                             }
                         }
                     }
-                    continue;
                 }
 
-                try
+                else try
                 {
                     // Crear persona
                     JObject personDataObj = new JObject
