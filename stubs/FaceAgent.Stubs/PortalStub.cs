@@ -20,6 +20,9 @@ namespace FaceAgent.Stubs
         public readonly ConcurrentDictionary<string, ConcurrentQueue<JObject>> Received =
             new ConcurrentDictionary<string, ConcurrentQueue<JObject>>();
 
+        /// <summary>Cuantos envios de cada tipo responder con 500 sin guardarlos, como un portal con errores.</summary>
+        public readonly ConcurrentDictionary<string, int> Reject = new ConcurrentDictionary<string, int>();
+
         /// <param name="key">Clave de activacion, y luego la X-Agent-Key de cada llamada.</param>
         /// <param name="data">empresaId, empresaNombre, config, legajos, terminals (ver stubs/portal-data.json).</param>
         public PortalStub(string key, JObject data)
@@ -81,6 +84,12 @@ namespace FaceAgent.Stubs
             // /api/agent/{agentId}/...
             var parts = path.Split('/');
             var route = parts.Length > 4 && path.StartsWith("/api/agent/") ? string.Join("/", parts.Skip(4)) : "";
+            if (method == "POST" && Reject.TryGetValue(route, out var rejects) && rejects > 0)
+            {
+                Reject[route] = rejects - 1;
+                Json(ctx, new JObject { ["error"] = "Error interno del portal" }, 500);
+                return;
+            }
             if (route == "commands" && method == "GET")
             {
                 lock (_commands)

@@ -131,7 +131,7 @@ namespace FaceAgent.Tests
         public void SyncPersons_OmiteExistentesSubiendoSuRostro_CreaNuevos_ReportaCada20YAlFinal()
         {
             // 31 legajos nuevos de la sucursal 1 (el primero con rostro), uno de otra sucursal,
-            // y al final uno que ya esta en la terminal, con rostro.
+            // y al final uno que ya esta en la terminal, con rostro. El portal rechaza el reporte de los 20 primeros.
             var legajos = new JArray(Enumerable.Range(1, 31).Select(i => new JObject
             {
                 ["employeeNo"] = (2000 + i).ToString(), ["apellido"] = "Apellido" + i, ["nombre"] = "Nombre", ["sucursalId"] = 1
@@ -142,6 +142,7 @@ namespace FaceAgent.Tests
 
             using (var agente = new AgenteDePrueba(legajos: legajos))
             {
+                agente.Portal.Reject["sync-progress"] = 1;
                 var r = agente.Ejecutar(
                     agente.Comando("createPerson", new { data = new { employeeNo = "1001", name = "Garcia, Ana" } }),
                     agente.Comando("syncPersons", new { data = new { sucursalId = 1, terminalId = 4 } }),
@@ -154,10 +155,12 @@ namespace FaceAgent.Tests
                 Assert.Equal(1, (int)sync["skipped"]);
                 Assert.Equal(2, (int)sync["faceUploaded"]);
 
-                var progreso = agente.Portal.ReceivedOf("sync-progress").ToList();
-                Assert.Equal(new[] { 20, 32 }, progreso.Select(p => (int)p["processed"]));
-                Assert.Equal(new[] { 12 }, progreso[0]["results"].Select(x => (int)x["rostroId"]));
-                var omitido = progreso[1]["results"].Single();
+                // El reporte rechazado no pierde sus resultados: van en el siguiente.
+                Assert.Contains(agente.Log, l => l.Contains("Progreso 20/32"));
+                var progreso = agente.Portal.ReceivedOf("sync-progress").Single();
+                Assert.Equal(32, (int)progreso["processed"]);
+                Assert.Equal(new[] { 12, 11 }, progreso["results"].Select(x => (int)x["rostroId"]));
+                var omitido = progreso["results"].Last();
                 Assert.Equal(11, (int)omitido["rostroId"]);
                 Assert.Equal(4, (int)omitido["terminalId"]);
                 Assert.True((bool)omitido["success"]);
@@ -253,15 +256,18 @@ namespace FaceAgent.Tests
         }
 
         [Fact]
-        public void EventosEnLotesDe30DesdeElUltimoSerialDelPortal()
+        public void EventosEnLotesDe30DesdeElUltimoSerialDelPortal_UnLoteRechazadoSeReintenta()
         {
             var remota = new JObject { ["pollIntervalSeconds"] = 1, ["eventPullIntervalCycles"] = 1 };
             using (var agente = new AgenteDePrueba(remota, Eventos(1, 35), lastSerialNo: 3))
             {
+                // El portal rechaza el primer lote: no se da por entregado y se reintenta desde el serial 3.
+                agente.Portal.Reject["events"] = 1;
                 agente.Service.Start();
                 AgenteDePrueba.Esperar(() => agente.Portal.ReceivedOf("events").Sum(b => b["events"].Count()) >= 32);
                 AgenteDePrueba.Esperar(() => agente.Log.Any(l => l.Contains("sin eventos nuevos (serial>35)")));
 
+                Assert.Contains(agente.Log, l => l.Contains("EventPull: Error en 127.0.0.1"));
                 var lotes = agente.Portal.ReceivedOf("events").ToList();
                 Assert.Equal(new[] { 30, 2 }, lotes.Select(l => l["events"].Count()));
                 Assert.All(lotes, l => Assert.Equal(1, (int)l["terminalId"]));

@@ -253,11 +253,12 @@ namespace FaceAgent.Services
             string wwwAuth = null;
             try
             {
-                handler0.GetResponse();
+                handler0.GetResponse().Close();
             }
             catch (System.Net.WebException ex) when ((ex.Response as System.Net.HttpWebResponse)?.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             {
                 wwwAuth = ex.Response.Headers["WWW-Authenticate"];
+                ex.Response.Close();
             }
 
             var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);

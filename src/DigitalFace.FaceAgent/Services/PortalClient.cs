@@ -75,8 +75,9 @@ namespace FaceAgent.Services
                 ["result"] = result
             };
 
-            await _client.PostAsync($"{_baseUrl}/api/agent/{agentId}/commands/{commandId}/result",
+            var response = await _client.PostAsync($"{_baseUrl}/api/agent/{agentId}/commands/{commandId}/result",
                 new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
+            response.EnsureSuccessStatusCode();
         }
 
         public async Task<JObject> GetSyncDataAsync(string agentId, int? sucursalId = null)
@@ -93,8 +94,9 @@ namespace FaceAgent.Services
 
         public async Task ReportSyncProgressAsync(string agentId, JObject progressData)
         {
-            await _client.PostAsync($"{_baseUrl}/api/agent/{agentId}/sync-progress",
+            var response = await _client.PostAsync($"{_baseUrl}/api/agent/{agentId}/sync-progress",
                 new StringContent(progressData.ToString(), Encoding.UTF8, "application/json"));
+            response.EnsureSuccessStatusCode();
         }
 
         public async Task ReportTerminalStatusAsync(string agentId, JArray terminals)
@@ -105,8 +107,9 @@ namespace FaceAgent.Services
                 ["terminals"] = terminals
             };
 
-            await _client.PostAsync($"{_baseUrl}/api/agent/{agentId}/terminal-status",
+            var response = await _client.PostAsync($"{_baseUrl}/api/agent/{agentId}/terminal-status",
                 new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
+            response.EnsureSuccessStatusCode();
         }
 
         public async Task<JObject> GetEventTerminalsAsync(string agentId)
@@ -126,8 +129,9 @@ namespace FaceAgent.Services
                 ["events"] = events
             };
 
-            await _client.PostAsync($"{_baseUrl}/api/agent/{agentId}/events",
+            var response = await _client.PostAsync($"{_baseUrl}/api/agent/{agentId}/events",
                 new StringContent(body.ToString(), Encoding.UTF8, "application/json"));
+            response.EnsureSuccessStatusCode();
         }
     }
 }
