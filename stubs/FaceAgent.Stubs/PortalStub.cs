@@ -20,7 +20,7 @@ namespace FaceAgent.Stubs
         public readonly ConcurrentDictionary<string, ConcurrentQueue<JObject>> Received =
             new ConcurrentDictionary<string, ConcurrentQueue<JObject>>();
 
-        /// <summary>Cuantos envios de cada tipo responder con 500 sin guardarlos, como un portal con errores.</summary>
+        /// <summary>Cuantos POST de cada ruta tras el agentId (events, sync-progress...) responder con 500 sin guardarlos, como un portal con errores.</summary>
         public readonly ConcurrentDictionary<string, int> Reject = new ConcurrentDictionary<string, int>();
 
         /// <param name="key">Clave de activacion, y luego la X-Agent-Key de cada llamada.</param>
