@@ -122,8 +122,8 @@ namespace FaceAgent.Services
                             new StringContent(faceBody, Encoding.UTF8, "application/json"));
                         if (faceResp.IsSuccessStatusCode)
                         {
-                            var faceJson = Newtonsoft.Json.Linq.JObject.Parse(await faceResp.Content.ReadAsStringAsync());
-                            var matchList = faceJson["MatchList"] as Newtonsoft.Json.Linq.JArray;
+                            var faceJson = JObject.Parse(await faceResp.Content.ReadAsStringAsync());
+                            var matchList = faceJson["MatchList"] as JArray;
                             if (matchList != null && matchList.Count > 0)
                             {
                                 var faceUrl = matchList[0]["faceURL"]?.ToString();
@@ -134,7 +134,7 @@ namespace FaceAgent.Services
                                     if (imgResp.IsSuccessStatusCode)
                                     {
                                         var bytes = await imgResp.Content.ReadAsByteArrayAsync();
-                                        result2["faceImage"] = System.Convert.ToBase64String(bytes);
+                                        result2["faceImage"] = Convert.ToBase64String(bytes);
                                         result2["faceImageSize"] = bytes.Length;
                                     }
                                 }
@@ -156,14 +156,14 @@ namespace FaceAgent.Services
                             new StringContent(fpBody, Encoding.UTF8, "application/json"));
                         if (fpResp.IsSuccessStatusCode)
                         {
-                            var fpJson = Newtonsoft.Json.Linq.JObject.Parse(await fpResp.Content.ReadAsStringAsync());
-                            var fpList = fpJson["FingerPrintInfo"]?["FingerPrintList"] as Newtonsoft.Json.Linq.JArray
-                                      ?? fpJson["FingerPrintList"] as Newtonsoft.Json.Linq.JArray;
+                            var fpJson = JObject.Parse(await fpResp.Content.ReadAsStringAsync());
+                            var fpList = fpJson["FingerPrintInfo"]?["FingerPrintList"] as JArray
+                                      ?? fpJson["FingerPrintList"] as JArray;
                             if (fpList != null && fpList.Count > 0)
                             {
-                                var fingerprints = new Newtonsoft.Json.Linq.JArray();
+                                var fingerprints = new JArray();
                                 foreach (var fp in fpList)
-                                    fingerprints.Add(new Newtonsoft.Json.Linq.JObject()
+                                    fingerprints.Add(new JObject()
                                     {
                                         ["fingerPrintID"] = (int?)fp["fingerPrintID"] ?? 0,
                                         ["fingerType"]    = fp["fingerType"]?.ToString() ?? "normalFP",
@@ -247,7 +247,7 @@ namespace FaceAgent.Services
             string boundary = "----HikBoundary" + DateTime.Now.Ticks.ToString("x");
 
             // First request without auth to get the WWW-Authenticate header
-            var handler0 = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+            var handler0 = (HttpWebRequest)WebRequest.Create(url);
             handler0.Method = "POST";
             handler0.Timeout = 15000;
             string wwwAuth = null;
@@ -255,13 +255,13 @@ namespace FaceAgent.Services
             {
                 handler0.GetResponse().Close();
             }
-            catch (System.Net.WebException ex) when ((ex.Response as System.Net.HttpWebResponse)?.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+            catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized)
             {
                 wwwAuth = ex.Response.Headers["WWW-Authenticate"];
                 ex.Response.Close();
             }
 
-            var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+            var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "POST";
             request.ContentType = "multipart/form-data; boundary=" + boundary;
             request.Timeout = 15000;
@@ -269,14 +269,14 @@ namespace FaceAgent.Services
             // Build request with Digest Auth
             if (wwwAuth != null)
             {
-                var cache = new System.Net.CredentialCache();
-                cache.Add(new Uri($"http://{ip}:{port}/"), "Digest", new System.Net.NetworkCredential(user, pass));
+                var cache = new CredentialCache();
+                cache.Add(new Uri($"http://{ip}:{port}/"), "Digest", new NetworkCredential(user, pass));
                 request.Credentials = cache;
                 request.PreAuthenticate = true;
             }
 
             // Build multipart body
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine("--" + boundary);
             sb.AppendLine("Content-Disposition: form-data; name=\"FaceDataRecord\"");
             sb.AppendLine("Content-Type: application/json");
@@ -287,8 +287,8 @@ namespace FaceAgent.Services
             sb.AppendLine("Content-Type: image/jpeg");
             sb.AppendLine();
 
-            byte[] header = System.Text.Encoding.UTF8.GetBytes(sb.ToString());
-            byte[] footer = System.Text.Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
+            byte[] header = Encoding.UTF8.GetBytes(sb.ToString());
+            byte[] footer = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
 
             using (var stream = request.GetRequestStream())
             {
@@ -299,17 +299,17 @@ namespace FaceAgent.Services
 
             try
             {
-                using (var response = (System.Net.HttpWebResponse)request.GetResponse())
-                using (var reader = new System.IO.StreamReader(response.GetResponseStream()))
+                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
                     return JObject.Parse(reader.ReadToEnd());
             }
-            catch (System.Net.WebException we) when (we.Response != null)
+            catch (WebException we) when (we.Response != null)
             {
                 using (var s = we.Response.GetResponseStream())
-                using (var r = new System.IO.StreamReader(s))
+                using (var r = new StreamReader(s))
                 {
                     string content = r.ReadToEnd();
-                    int httpCode = (int)((System.Net.HttpWebResponse)we.Response).StatusCode;
+                    int httpCode = (int)((HttpWebResponse)we.Response).StatusCode;
                     try
                     {
                         // Agregar codigo HTTP al JSON del Hikvision
@@ -378,8 +378,8 @@ namespace FaceAgent.Services
                 if (r1.IsSuccessStatusCode)
                 {
                     string xml1 = await r1.Content.ReadAsStringAsync();
-                    var doc1 = System.Xml.Linq.XDocument.Parse(xml1);
-                    System.Xml.Linq.XNamespace ns = doc1.Root.GetDefaultNamespace();
+                    var doc1 = XDocument.Parse(xml1);
+                    XNamespace ns = doc1.Root.GetDefaultNamespace();
                     result["timeMode"]  = doc1.Root.Element(ns + "timeMode")?.Value  ?? "";
                     result["localTime"] = doc1.Root.Element(ns + "localTime")?.Value ?? "";
                     result["timeZone"]  = doc1.Root.Element(ns + "timeZone")?.Value  ?? "";
@@ -391,8 +391,8 @@ namespace FaceAgent.Services
                 if (r2.IsSuccessStatusCode)
                 {
                     string xml2 = await r2.Content.ReadAsStringAsync();
-                    var doc2 = System.Xml.Linq.XDocument.Parse(xml2);
-                    System.Xml.Linq.XNamespace ns2 = doc2.Root.GetDefaultNamespace();
+                    var doc2 = XDocument.Parse(xml2);
+                    XNamespace ns2 = doc2.Root.GetDefaultNamespace();
                     var srv = doc2.Root.Element(ns2 + "NTPServer");
                     if (srv != null)
                     {
@@ -415,9 +415,9 @@ namespace FaceAgent.Services
             {
                 // 1. SET DEVICE TIMEZONE
                 string timeXml = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<Time xmlns=\"http://www.isapi.org/ver20/XMLSchema\">\n<timeMode>{System.Security.SecurityElement.Escape(timeMode)}</timeMode>\n<timeZone>{System.Security.SecurityElement.Escape(timeZone)}</timeZone>\n</Time>";
-                var req1 = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Put, $"http://{ip}:{port}/ISAPI/System/time")
+                var req1 = new HttpRequestMessage(HttpMethod.Put, $"http://{ip}:{port}/ISAPI/System/time")
                 {
-                    Content = new System.Net.Http.StringContent(timeXml, System.Text.Encoding.UTF8, "application/xml")
+                    Content = new StringContent(timeXml, Encoding.UTF8, "application/xml")
                 };
                 var timeResp = await client.SendAsync(req1);
 
@@ -425,9 +425,9 @@ namespace FaceAgent.Services
                 if (timeMode == "NTP" && !string.IsNullOrEmpty(ntpHost))
                 {
                     string ntpXml = $"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<NTPServerList xmlns=\"http://www.isapi.org/ver20/XMLSchema\">\n<NTPServer>\n<id>1</id>\n<addressingFormatType>hostname</addressingFormatType>\n<hostName>{System.Security.SecurityElement.Escape(ntpHost)}</hostName>\n<portNo>{ntpPort}</portNo>\n<synchronizeInterval>{ntpInterval}</synchronizeInterval>\n</NTPServer>\n</NTPServerList>";
-                    var req2 = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Put, $"http://{ip}:{port}/ISAPI/System/time/NtpServers")
+                    var req2 = new HttpRequestMessage(HttpMethod.Put, $"http://{ip}:{port}/ISAPI/System/time/NtpServers")
                     {
-                        Content = new System.Net.Http.StringContent(ntpXml, System.Text.Encoding.UTF8, "application/xml")
+                        Content = new StringContent(ntpXml, Encoding.UTF8, "application/xml")
                     };
                     await client.SendAsync(req2);
                 }
@@ -445,7 +445,7 @@ namespace FaceAgent.Services
             using (var handler = CreateHandler(user, pass))
             using (var client = CreateClient(handler))
             {
-                var allEvents = new Newtonsoft.Json.Linq.JArray();
+                var allEvents = new JArray();
                 int fromPos = 0;
                 int pageSize = 30;
 
@@ -472,12 +472,12 @@ namespace FaceAgent.Services
                     if (!resp.IsSuccessStatusCode)
                     {
                         string err = await resp.Content.ReadAsStringAsync();
-                        return new JObject() { ["events"] = allEvents, ["total"] = allEvents.Count, ["error"] = $"HTTP {(int)resp.StatusCode}: {err.Substring(0, System.Math.Min(err.Length, 200))}" };
+                        return new JObject() { ["events"] = allEvents, ["total"] = allEvents.Count, ["error"] = $"HTTP {(int)resp.StatusCode}: {err.Substring(0, Math.Min(err.Length, 200))}" };
                     }
 
                     string content = await resp.Content.ReadAsStringAsync();
-                    var j2 = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(content,
-                        new Newtonsoft.Json.JsonSerializerSettings { DateParseHandling = Newtonsoft.Json.DateParseHandling.None });
+                    var j2 = JsonConvert.DeserializeObject<JObject>(content,
+                        new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
                     var result = j2["AcsEvent"];
                     if (result == null) break;
 
@@ -582,7 +582,7 @@ namespace FaceAgent.Services
         {
             return new HttpClientHandler()
             {
-                Credentials = new System.Net.NetworkCredential(user, pass)
+                Credentials = new NetworkCredential(user, pass)
             };
         }
 
