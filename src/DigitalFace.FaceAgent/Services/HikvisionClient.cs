@@ -85,30 +85,30 @@ namespace FaceAgent.Services
                 if (person == null) return new JObject() { ["found"] = false, ["employeeNo"] = employeeNo };
 
                 // Extraer campos básicos
-                var result2 = new JObject() { ["found"] = true };
-                result2["employeeNo"]   = person["employeeNo"]?.ToString() ?? employeeNo;
-                result2["name"]         = person["name"]?.ToString()       ?? "";
-                result2["userType"]     = person["userType"]?.ToString()   ?? "";
-                result2["gender"]       = person["gender"]?.ToString()     ?? "";
-                result2["numOfFace"]    = (int?)person["numOfFace"]    ?? 0;
-                result2["numOfFP"]      = (int?)person["numOfFP"]      ?? 0;
-                result2["numOfCard"]    = (int?)person["numOfCard"]    ?? 0;
-                result2["doorRight"]    = person["doorRight"]?.ToString() ?? "";
-                result2["localUIRight"] = (bool?)person["localUIRight"] ?? false;
+                var detail = new JObject() { ["found"] = true };
+                detail["employeeNo"]   = person["employeeNo"]?.ToString() ?? employeeNo;
+                detail["name"]         = person["name"]?.ToString()       ?? "";
+                detail["userType"]     = person["userType"]?.ToString()   ?? "";
+                detail["gender"]       = person["gender"]?.ToString()     ?? "";
+                detail["numOfFace"]    = (int?)person["numOfFace"]    ?? 0;
+                detail["numOfFP"]      = (int?)person["numOfFP"]      ?? 0;
+                detail["numOfCard"]    = (int?)person["numOfCard"]    ?? 0;
+                detail["doorRight"]    = person["doorRight"]?.ToString() ?? "";
+                detail["localUIRight"] = (bool?)person["localUIRight"] ?? false;
 
                 // Validez
                 var valid = person["Valid"] as JObject;
                 if (valid != null)
                 {
-                    result2["validEnabled"] = (bool?)valid["enable"]      ?? false;
-                    result2["validBegin"]   = valid["beginTime"]?.ToString() ?? "";
-                    result2["validEnd"]     = valid["endTime"]?.ToString()   ?? "";
+                    detail["validEnabled"] = (bool?)valid["enable"]      ?? false;
+                    detail["validBegin"]   = valid["beginTime"]?.ToString() ?? "";
+                    detail["validEnd"]     = valid["endTime"]?.ToString()   ?? "";
                 }
 
                 // RightPlan (si viene directamente)
                 var rightPlan = person["RightPlan"] as JArray;
                 if (rightPlan != null)
-                    result2["rightPlan"] = rightPlan;
+                    detail["rightPlan"] = rightPlan;
 
                 // Descargar foto si tiene rostro
                 int numOfFace = (int?)person["numOfFace"] ?? 0;
@@ -134,14 +134,14 @@ namespace FaceAgent.Services
                                     if (imgResp.IsSuccessStatusCode)
                                     {
                                         var bytes = await imgResp.Content.ReadAsByteArrayAsync();
-                                        result2["faceImage"] = Convert.ToBase64String(bytes);
-                                        result2["faceImageSize"] = bytes.Length;
+                                        detail["faceImage"] = Convert.ToBase64String(bytes);
+                                        detail["faceImageSize"] = bytes.Length;
                                     }
                                 }
                             }
                         }
                     }
-                    catch { result2["faceImageError"] = "No se pudo descargar la foto del dispositivo"; }
+                    catch { detail["faceImageError"] = "No se pudo descargar la foto del dispositivo"; }
                 }
 
                 // Descargar huellas si tiene
@@ -169,14 +169,14 @@ namespace FaceAgent.Services
                                         ["fingerType"]    = fp["fingerType"]?.ToString() ?? "normalFP",
                                         ["fingerData"]    = fp["fingerData"]?.ToString() ?? ""
                                     });
-                                result2["fingerprints"] = fingerprints;
+                                detail["fingerprints"] = fingerprints;
                             }
                         }
                     }
-                    catch { result2["fingerprintError"] = "No se pudo descargar huellas del dispositivo"; }
+                    catch { detail["fingerprintError"] = "No se pudo descargar huellas del dispositivo"; }
                 }
 
-                return result2;
+                return detail;
             }
         }
 
@@ -247,13 +247,13 @@ namespace FaceAgent.Services
             string boundary = "----HikBoundary" + DateTime.Now.Ticks.ToString("x");
 
             // First request without auth to get the WWW-Authenticate header
-            var handler0 = (HttpWebRequest)WebRequest.Create(url);
-            handler0.Method = "POST";
-            handler0.Timeout = 15000;
+            var probeRequest = (HttpWebRequest)WebRequest.Create(url);
+            probeRequest.Method = "POST";
+            probeRequest.Timeout = 15000;
             string wwwAuth = null;
             try
             {
-                handler0.GetResponse().Close();
+                probeRequest.GetResponse().Close();
             }
             catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized)
             {
@@ -476,9 +476,9 @@ namespace FaceAgent.Services
                     }
 
                     string content = await resp.Content.ReadAsStringAsync();
-                    var j2 = JsonConvert.DeserializeObject<JObject>(content,
+                    var json = JsonConvert.DeserializeObject<JObject>(content,
                         new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-                    var result = j2["AcsEvent"];
+                    var result = json["AcsEvent"];
                     if (result == null) break;
 
                     int total   = (int?)result["totalMatches"] ?? 0;
