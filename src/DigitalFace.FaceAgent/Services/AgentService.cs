@@ -249,8 +249,7 @@ namespace FaceAgent.Services
             JObject cmdData = cmd["data"] as JObject;
             string employeeNo = cmdData?["employeeNo"]?.ToString() ?? cmd["employeeNo"]?.ToString() ?? "";
             string personName = cmdData?["personName"]?.ToString() ?? "";
-            JToken personData = cmdData?["personData"];
-            JObject personDataObj = personData as JObject;
+            JObject personDataObj = cmdData?["personData"] as JObject;
             string imageData = cmdData?["imageData"]?.ToString();
             int? rostroId = cmdData?["rostroId"]?.Value<int?>();
 
@@ -317,7 +316,7 @@ namespace FaceAgent.Services
                     // DELETE + POST: limpiar intento anterior antes de subir
                     try
                     {
-                        var deleteRes = await _hikvision.DeleteFaceAsync(ip, port, user, pass, employeeNo);
+                        await _hikvision.DeleteFaceAsync(ip, port, user, pass, employeeNo);
                         Log($"syncPerson: Cara anterior de {employeeNo} borrada.");
                     }
                     catch { /* no existia, no importa */ }
@@ -354,7 +353,7 @@ namespace FaceAgent.Services
                             ["fingerData"] = finger["fingerData"]?.ToString() ?? ""
                         };
 
-                        var fpResult = await _hikvision.UploadFingerprintAsync(ip, port, user, pass, fpData);
+                        await _hikvision.UploadFingerprintAsync(ip, port, user, pass, fpData);
                         Log($"syncPerson: Huella {finger["fingerPrintID"]} de {employeeNo} subida.");
                         fingerResult = true;
                     }

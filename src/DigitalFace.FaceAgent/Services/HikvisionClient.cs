@@ -230,8 +230,7 @@ namespace FaceAgent.Services
                 var content = await response.Content.ReadAsStringAsync();
                 try
                 {
-                    var json = JObject.Parse(content);
-                    return json;
+                    return JObject.Parse(content);
                 }
                 catch
                 {
