@@ -144,8 +144,8 @@ namespace FaceAgent.Services
                         break;
 
                     case "createPerson":
-                        JObject cmdData1 = cmd["data"] as JObject;
-                        JObject personData = cmdData1?["personData"] as JObject ?? cmdData1;
+                        JObject cmdData = cmd["data"] as JObject;
+                        JObject personData = cmdData?["personData"] as JObject ?? cmdData;
                         result = await _hikvision.CreatePersonAsync(ip, port, user, pass, personData);
                         if (result["statusCode"] != null)
                             result["success"] = result["statusCode"].Value<int>() == 1;
@@ -207,8 +207,8 @@ namespace FaceAgent.Services
                         break;
 
                     case "uploadFingerprint":
-                        JObject fbData = cmd["data"] as JObject;
-                        result = await _hikvision.UploadFingerprintAsync(ip, port, user, pass, fbData);
+                        JObject fpData = cmd["data"] as JObject;
+                        result = await _hikvision.UploadFingerprintAsync(ip, port, user, pass, fpData);
                         break;
 
                     case "testConnection":
@@ -513,7 +513,7 @@ namespace FaceAgent.Services
                         if (legRostro != null)
                         {
                             string foto = legRostro["foto"]?.ToString();
-                            int? rostroId2 = legRostro["rostroId"]?.Value<int>();
+                            int? rostroId = legRostro["rostroId"]?.Value<int>();
                             if (!string.IsNullOrEmpty(foto))
                             {
                                 try
@@ -524,8 +524,8 @@ namespace FaceAgent.Services
                                     bool faceOk = (faceResult["statusCode"]?.Value<int>() == 1) ||
                                                   (faceResult["success"]?.Value<bool>() == true);
                                     if (faceOk) facesUploaded++;
-                                    if (rostroId2 != null)
-                                        pendingResults.Add(new JObject { ["rostroId"] = rostroId2.Value, ["terminalId"] = terminalId, ["employeeNo"] = employeeNo, ["success"] = faceOk, ["error"] = faceOk ? null : faceResult.ToString() });
+                                    if (rostroId != null)
+                                        pendingResults.Add(new JObject { ["rostroId"] = rostroId.Value, ["terminalId"] = terminalId, ["employeeNo"] = employeeNo, ["success"] = faceOk, ["error"] = faceOk ? null : faceResult.ToString() });
                                 }
                                 catch (Exception ex3)
                                 {
